@@ -137,9 +137,13 @@ namespace Vendor {
         }
 
         public override void CSStorageCloud(int _nMode, int _nSuccess, IntPtr _kData, int _nSize) {
-            // The data pointer is queued as a raw IntPtr with its size, not copied, so Lua gets
-            // the address only.
-            SendMsgToLua(GameLuaMain.NotifyType.DRADETEC_EVENT, "storageCloud", _nMode, _nSuccess, _kData, _nSize);
+            // The pointer means nothing once the callback returns, so a copy of its bytes is queued.
+            byte[] data = new byte[_nSize];
+            if (_kData != IntPtr.Zero)
+            {
+                System.Runtime.InteropServices.Marshal.Copy(_kData, data, 0, _nSize);
+            }
+            SendMsgToLua(GameLuaMain.NotifyType.DRADETEC_EVENT, "storageCloud", _nMode, _nSuccess, data, _nSize);
         }
     }
 
@@ -438,14 +442,13 @@ namespace Vendor {
     }
 
     /// <summary>
-    /// Reads the value as int before widening, so a JSON price such as 4.99 is not accepted as a
-    /// double here.
+    /// Reads the number as it stands, so a JSON price may be 4.99 or 5.
     /// </summary>
     private float getFloatFormKey(JsonData json, string key)
     {
         if (json.Keys.Contains(key))
         {
-            return (int)json[key];
+            return json[key].IsDouble ? (float)(double)json[key] : (int)json[key];
         }
         else
         {
@@ -579,11 +582,12 @@ namespace Vendor {
         return;
       }
 
-      foreach (object[] args in _list) {
+      // A fresh list takes what arrives during delivery, for the next update.
+      List<object[]> pending = _list;
+      _list = new List<object[]>();
+      foreach (object[] args in pending) {
         GameLuaMain.Instance?.LuaNotify(args);
       }
-      // Cleared after the loop, so anything added during iteration would break the foreach.
-      _list.Clear();
     }
 
     private static void AddToList(params object[] args) {

@@ -56,6 +56,9 @@ namespace daldarel
 			r = CheckResUtil.Throwable (r,ExceptionHandler);
 
 			loadTask.Enqueue (r);
+			if (desc != null) {
+				jobDesc [r] = desc;
+			}
 
 			if (finishCb != null) {
 				jobFinishCb [r] = finishCb;
@@ -70,6 +73,9 @@ namespace daldarel
 
 		public void StartUnloadRes(IEnumerator r,string desc = null){
 			unloadTask.Enqueue (r);
+			if (desc != null) {
+				jobDesc [r] = desc;
+			}
 
 			if (workerCnt < maxWorkerCnt) {
 				workerCnt++;
@@ -78,10 +84,10 @@ namespace daldarel
 		}
 
 		/// <summary>
-		/// Running workers are not stopped and still decrement workerCnt when they finish, so after
-		/// this call the count can drop below zero.
+		/// Running workers are stopped too, so none is left to decrement workerCnt.
 		/// </summary>
 		public void CloseAllJob(){
+			StopAllCoroutines ();
 			loadTask.Clear ();
 			unloadTask.Clear ();
 			jobDesc.Clear ();

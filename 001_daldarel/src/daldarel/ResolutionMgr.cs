@@ -63,7 +63,10 @@ namespace daldarel
 		}
 
 		public static void GetBrightness(){
-			
+#if UNITY_ANDROID
+			AndroidJavaObject activity = new AndroidJavaClass ("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject> ("currentActivity");
+			curBriness = activity.Call<AndroidJavaObject> ("getWindow").Call<AndroidJavaObject> ("getAttributes").Get<float> ("screenBrightness");
+#endif
 		}
 
 
@@ -216,12 +219,17 @@ namespace daldarel
 			if (!isInit) {
 				Init ();
 			}
+#if UNITY_ANDROID
+			SetBrightnessAndroid (brightness);
+#elif UNITY_IOS
+			SetBrightnessIOS (brightness);
+#endif
 		}
 
 
 
 		public static void ResetBrightness(){
-
+			SetScreenBrightness (curBriness);
 		}
 
 		static void SetBrightnessAndroid(float brightness) {  

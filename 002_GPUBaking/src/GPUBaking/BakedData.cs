@@ -247,6 +247,10 @@ namespace GPUBaking
                 _initialUpdate = false;
 
             }
+            if (_needUpdateLightProbes)
+            {
+                UpdateLightProbes();
+            }
         }
 
         /// <summary>

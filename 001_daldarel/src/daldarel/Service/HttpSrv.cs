@@ -331,9 +331,7 @@ namespace daldarel.Service
             logInfo.type = type;
             logInfo.appVersion = "4";
             logInfo.clientVersion = UnityEngine.Application.version;
-            // ASCII encoding turns each non-ASCII character into '?', so texts differing only
-            // there hash to the same crashid.
-            byte[] crashData = Encoding.ASCII.GetBytes(data);
+            byte[] crashData = Encoding.UTF8.GetBytes(data);
             daldarel_md5_signature(crashData, crashData.Length, md5Tmp);
             logInfo.crashid = Convert.ToBase64String(md5Tmp);
             logInfo.content = data;
@@ -354,10 +352,8 @@ namespace daldarel.Service
 
         static IEnumerator _post_to_xuanxuan(string url, string[] paramsters)
         {
-            // Only paramsters[0] is used. Doubled braces are literal braces in string.Format. The
-            // text is inserted unescaped, so it must hold no quotes, backslashes or control
-            // characters for the body to stay valid JSON.
-            string p = string.Format("{{\"msgtype\": \"text\",\"text\": {{\"content\": \"{0}\"}} }}", paramsters[0]);
+            // Only paramsters[0] is used; LitJson escapes it, so the body stays valid JSON.
+            string p = LitJson.JsonMapper.ToJson(new { msgtype = "text", text = new { content = paramsters[0] } });
 
             Dictionary<string, string> header = new Dictionary<string, string>();
             header["Content-Type"] = "application/json";

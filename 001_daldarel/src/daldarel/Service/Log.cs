@@ -95,7 +95,7 @@ namespace daldarel.Service
             }
         };
 
-        static string GetPlatform(RuntimePlatform pt)
+        public static string GetPlatform(RuntimePlatform pt)
         {
             if (pt == RuntimePlatform.Android)
                 return "Android";
@@ -266,7 +266,7 @@ namespace daldarel.Service
             // The extra 1 skips this method's frame. Passing true captures file and line info when
             // symbols are available.
             var tr = new StackTrace((int)skip + 1, true);
-            string line = "";
+            string line = format;
             Producer(type, line, tr);
         }
 

@@ -21,6 +21,14 @@ namespace Assets.Script.UIComponent.ext
         /// </summary>
         public static void SetAsyncImage(Image img, string imgUrl)
         {
+            SetAsyncImage(img, imgUrl, CachePath);
+        }
+
+        /// <summary>
+        /// Caches the downloaded image under the cacheFolder given.
+        /// </summary>
+        public static void SetAsyncImage(Image img, string imgUrl, string cacheFolder)
+        {
             List<Image> ImageList = null;
             if (LoadingListMap.TryGetValue(imgUrl, out ImageList))
             {
@@ -40,20 +48,20 @@ namespace Assets.Script.UIComponent.ext
                 }
                 else
                 {
-                    if (System.IO.File.Exists(GetImgCacheDir(imgUrl)))
+                    if (System.IO.File.Exists(GetImgCacheDir(imgUrl, cacheFolder)))
                     {
-                        DaldarelGlobal.stageMgr.StartCoroutine(LoadLocalCacheImage(imgUrl));
+                        DaldarelGlobal.stageMgr.StartCoroutine(LoadLocalCacheImage(imgUrl, cacheFolder));
                     }
                     else
                     {
-                        DaldarelGlobal.stageMgr.StartCoroutine(DownloadImage(imgUrl));
+                        DaldarelGlobal.stageMgr.StartCoroutine(DownloadImage(imgUrl, cacheFolder));
                     }
                 }
                 
             }
         }
 
-        static IEnumerator DownloadImage(string imgUrl)
+        static IEnumerator DownloadImage(string imgUrl, string cacheFolder)
         {
             WWW w = new WWW(imgUrl);
             yield return w;
@@ -72,8 +80,8 @@ namespace Assets.Script.UIComponent.ext
                 string type = w.responseHeaders["CONTENT-TYPE"];
                 type = type.ToLower();
 
-                // Only image content types are cached and applied; for any other type the entry is
-                // never removed, so later requests for that URL only queue up.
+                // Only image content types are cached and applied; any other type ends as a failed
+                // download does.
                 if (type.IndexOf("jpg") != -1 ||
                     type.IndexOf("jpeg") != -1 ||
                     type.IndexOf("png") != -1 ||
@@ -83,13 +91,13 @@ namespace Assets.Script.UIComponent.ext
                     // Everything is stored re-encoded as PNG, whatever the source format.
                     byte[] bytes = tex.EncodeToPNG();
 
-                    string path = GetImgCachePath(imgUrl);
+                    string path = GetImgCachePath(imgUrl, cacheFolder);
 
                     if (!System.IO.Directory.Exists(path))
                     {
                         System.IO.Directory.CreateDirectory(path);
                     }
-                    System.IO.File.WriteAllBytes(GetImgCacheDir(imgUrl), bytes);
+                    System.IO.File.WriteAllBytes(GetImgCacheDir(imgUrl, cacheFolder), bytes);
 
                     List<Image> ImageList = LoadingListMap[imgUrl];
                     for (int i = 0; i < ImageList.Count; i++)
@@ -106,6 +114,12 @@ namespace Assets.Script.UIComponent.ext
                     }
 
                     GameLuaMain.Instance?.LuaNotify(GameLuaMain.NotifyType.IMG_DOWNLOAD_DONE, "DownloadImage", imgUrl, true, w.size);
+                    LoadingListMap[imgUrl].Clear();
+                    LoadingListMap.Remove(imgUrl);
+                }
+                else
+                {
+                    GameLuaMain.Instance?.LuaNotify(GameLuaMain.NotifyType.IMG_DOWNLOAD_DONE, "DownloadImage", imgUrl, false, 0);
                     LoadingListMap[imgUrl].Clear();
                     LoadingListMap.Remove(imgUrl);
                 }
@@ -135,9 +149,9 @@ namespace Assets.Script.UIComponent.ext
             LoadingListMap.Remove(imgUrl);
         }
 
-        static IEnumerator LoadLocalCacheImage(string imgUrl)
+        static IEnumerator LoadLocalCacheImage(string imgUrl, string cacheFolder)
         {
-            string httpStr = "file:///" + GetImgCacheDir(imgUrl);
+            string httpStr = "file:///" + GetImgCacheDir(imgUrl, cacheFolder);
             WWW w = new WWW(httpStr);
             yield return w;
 
@@ -158,29 +172,32 @@ namespace Assets.Script.UIComponent.ext
         }
 
         /// <summary>
-        /// Returns the cache file path, not a directory. Example: hash "-123456789" gives folder
-        /// "67/89" and file name "-123456789".
+        /// Returns the cache file path, not a directory. Example: hash "9e10...4c2d" gives folder
+        /// "4c/2d" and file name "9e10...4c2d".
         /// </summary>
-        static string GetImgCacheDir(string imgUrl)
+        static string GetImgCacheDir(string imgUrl, string cacheFolder)
         {
-            // string.GetHashCode may differ between runtimes or runs, so cache hits across
-            // launches are not guaranteed. Fewer than four digits makes Substring throw.
-            string hashStr = imgUrl.GetHashCode().ToString();
-            string hashStr1 = hashStr.Substring(hashStr.Length - 4, 2);
-            string hashStr2 = hashStr.Substring(hashStr.Length - 2, 2);
-            return GetHeadPath() + "/" + CachePath + "/" + hashStr1 + "/" + hashStr2 + "/" + hashStr;
+            return GetImgCachePath(imgUrl, cacheFolder) + GetImgHash(imgUrl);
         }
 
         /// <summary>
-        /// Returns the folder that contains the file GetImgCacheDir names; both must compute the
-        /// hash the same way.
+        /// The MD5 of the URL in hex: the same on every run, and always 32 digits long.
         /// </summary>
-        static string GetImgCachePath(string imgUrl)
+        static string GetImgHash(string imgUrl)
         {
-            string hashStr = imgUrl.GetHashCode().ToString();
+            byte[] md5 = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(imgUrl));
+            return System.Convert.ToHexString(md5).ToLower();
+        }
+
+        /// <summary>
+        /// Returns the folder that contains the file GetImgCacheDir names.
+        /// </summary>
+        static string GetImgCachePath(string imgUrl, string cacheFolder)
+        {
+            string hashStr = GetImgHash(imgUrl);
             string hashStr1 = hashStr.Substring(hashStr.Length - 4, 2);
             string hashStr2 = hashStr.Substring(hashStr.Length - 2, 2);
-            return GetHeadPath() + "/" + CachePath + "/" + hashStr1 + "/" + hashStr2 + "/";
+            return GetHeadPath() + "/" + cacheFolder + "/" + hashStr1 + "/" + hashStr2 + "/";
         }
 
         static string GetHeadPath()
