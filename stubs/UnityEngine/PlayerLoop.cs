@@ -150,7 +150,7 @@ namespace UnityEngine
                     b.awoken = true;
                     Send(c, "Awake");
                 }
-                if (b.enabled && !b.destroyed)
+                if (b.enabled && c.gameObject.activeInHierarchy)
                 {
                     Send(c, "OnEnable");
                 }

@@ -6,12 +6,14 @@ namespace daldarel
 	public static class EventCenter
 	{
 		/// <summary>
-		/// Objects whose effect has ended, waiting for the scripting layer to take them.
+		/// Objects whose effect has ended, each once, waiting for the scripting layer to take them.
 		/// </summary>
 		public static List<GameObject> particleEnds = new List<GameObject> ();
 
 		public static void AddParticleEnd(GameObject go){
-			particleEnds.Add (go);
+			if (!particleEnds.Contains (go)) {
+				particleEnds.Add (go);
+			}
 		}
 
 		public static void RemoveParticleEnd(GameObject go){
