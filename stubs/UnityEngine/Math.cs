@@ -23,6 +23,8 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized => this / magnitude;
 
+        public override string ToString() => $"({x}, {y}, {z})";
+
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);

@@ -173,7 +173,7 @@ namespace daldarel
         {
             var mo = CreateMo();
             mo.t = t;
-            mo.dirty = false;
+            // dirty is kept: a reused entry may still sit in the move list, and must not go in twice.
             mo.fTime = 0.0f;
             mo.posTime = 0.0f;
             int ret = Id++;
