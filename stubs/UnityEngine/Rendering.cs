@@ -135,9 +135,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Camera : Behaviour
@@ -146,8 +145,6 @@ namespace UnityEngine
 
         public float farClipPlane = 1000f;
         public float fieldOfView = 60f;
-        public bool orthographic;
-        public float orthographicSize = 5f;
         public RenderTexture targetTexture;
 
         /// <summary>The first enabled camera on an active object tagged MainCamera.</summary>
@@ -158,7 +155,7 @@ namespace UnityEngine
 
         public Vector3 ScreenToWorldPoint(Vector3 p)
         {
-            float halfH = orthographic ? orthographicSize : p.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float halfH = p.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float halfW = halfH * pixelWidth / pixelHeight;
             var local = new Vector3((p.x / pixelWidth * 2 - 1) * halfW, (p.y / pixelHeight * 2 - 1) * halfH, p.z);
             return transform.position + transform.rotation * local;
@@ -175,13 +172,11 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1280;
         public static int height { get; private set; } = 720;
-        public static bool fullScreen { get; private set; }
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             Screen.width = width;
             Screen.height = height;
-            fullScreen = fullscreen;
         }
     }
 

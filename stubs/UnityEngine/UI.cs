@@ -23,8 +23,6 @@ namespace UnityEngine.UI
         readonly List<Vector2> uvs = new List<Vector2>();
         readonly List<int> indices = new List<int>();
 
-        public int currentVertCount => positions.Count;
-
         public void Clear()
         {
             positions.Clear();
