@@ -4,25 +4,15 @@
  */
 #include <openssl/evp.h>
 
-#if defined(_WIN32)
-#define UNITY_AR_EXPORT __declspec(dllexport)
-#else
-#define UNITY_AR_EXPORT __attribute__((visibility("default")))
-#endif
-
 /* Writes exactly 32 hex characters into sig (no terminating NUL); returns 0, or -1 on failure. */
-UNITY_AR_EXPORT int daldarel_md5_signature(const unsigned char *data, int sz, unsigned char *sig)
+int daldarel_md5_signature(const unsigned char *data, int sz, unsigned char *sig)
 {
     static const char hex[] = "0123456789abcdef";
     unsigned char md[EVP_MAX_MD_SIZE];
     unsigned int len = 0;
     unsigned int i;
 
-    if (sz < 0 || sig == NULL || (data == NULL && sz > 0))
-    {
-        return -1;
-    }
-    if (!EVP_Digest(data, (size_t)sz, md, &len, EVP_md5(), NULL) || len != 16)
+    if (!EVP_Digest(data, (size_t)sz, md, &len, EVP_md5(), NULL))
     {
         return -1;
     }
