@@ -70,13 +70,10 @@ namespace UnityEngine
                     }
                 }
                 using HttpResponseMessage resp = await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
-                lock (responseHeaders)
+                responseHeaders["STATUS"] = $"HTTP/{resp.Version} {(int)resp.StatusCode} {resp.ReasonPhrase}";
+                foreach (var h in resp.Headers.Concat(resp.Content.Headers))
                 {
-                    responseHeaders["STATUS"] = $"HTTP/{resp.Version} {(int)resp.StatusCode} {resp.ReasonPhrase}";
-                    foreach (var h in resp.Headers.Concat(resp.Content.Headers))
-                    {
-                        responseHeaders[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
-                    }
+                    responseHeaders[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
                 }
                 using Stream body = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 var buffer = new MemoryStream();

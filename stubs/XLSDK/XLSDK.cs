@@ -19,10 +19,7 @@ public static class XLSDKCall
 
     static void Rec(string name, params object[] args)
     {
-        lock (calls)
-        {
-            calls.Add(new KeyValuePair<string, object[]>(name, args));
-        }
+        calls.Add(new KeyValuePair<string, object[]>(name, args));
     }
 
     /// <summary>
