@@ -226,9 +226,16 @@ public class GameUiTests : World
     }
 
     [Fact]
-    public void LangMgrGivesEntryTextOrEmpty()
+    public void LangMgrGivesEntryTextOrEmptyAndSetLangReplacesKnownEntries()
     {
         Assert.Equal("確認", LangMgr.GetLang(LangMgr.LangTable.Ok));
         Assert.Equal("", LangMgr.GetLang((LangMgr.LangTable)999));
+
+        var expected = new Dictionary<LangMgr.LangTable, string>(LangMgr.lang);
+        LangMgr.SetLang("{\"Ok\":\"OK\",\"RestartWithFix\":\"Turn on repair mode?\",\"NoSuchEntry\":\"x\"}");
+        expected[LangMgr.LangTable.Ok] = "OK";
+        expected[LangMgr.LangTable.RestartWithFix] = "Turn on repair mode?";
+        Assert.Equal(expected, LangMgr.lang);
+        Assert.Equal("OK", LangMgr.GetLang(LangMgr.LangTable.Ok));
     }
 }

@@ -300,11 +300,16 @@ public class EffectTests : World
         Frames(1);
         Assert.Equal(new[] { 25 }, Enumerable.Range(0, 26).Where(i => proxies[i] == null));
 
-        EffectProxy again = EffectProxy.Create(true, -1).GetComponent<EffectProxy>();
+        EffectProxy again = EffectProxy.Create(false, 0.5f).GetComponent<EffectProxy>();
         Assert.Same(proxies[24], again);
         Assert.True(again.IsActive());
         Assert.NotEqual(ids[24], again.GetUId());
         Assert.NotEqual(-1, again.GetUId());
+
+        var fx = new GameObject("fx");
+        again.SetFXObj(fx);
+        Frames(18);
+        Assert.Equal(new[] { again.gameObject, fx }.ToHashSet(), EventCenter.particleEnds.ToHashSet());
     }
 
     [Fact]

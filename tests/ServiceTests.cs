@@ -242,6 +242,9 @@ public class ResolutionTests : World
         ResolutionMgr.SetSceneResolution(1.5f);
         Assert.Equal(0.5f, ResolutionMgr.Scale);
         Assert.Same(rt, main.targetTexture);
+        ResolutionMgr.SetSceneResolution(0.75f);
+        Assert.Equal(((int)(w * 0.75f), (int)(h * 0.75f)), (main.targetTexture.width, main.targetTexture.height));
+        Assert.Single(Assert.Single(ui.GetCommandBuffers(CameraEvent.BeforeForwardOpaque)).draws);
         ResolutionMgr.SetSceneResolution(1f);
         Assert.Null(main.targetTexture);
         Assert.Empty(ui.GetCommandBuffers(CameraEvent.BeforeForwardOpaque));

@@ -115,9 +115,19 @@ public class LangMgr
         {   LangTable.RestartWithFix,                     "請確認是否開啓修復模式？"                },
     };
 
+    /// <summary>
+    /// _lang: JSON object of LangTable names to texts; each replaces or adds that entry, unknown names are skipped
+    /// </summary>
     public static void SetLang(string _lang)
     {
-
+        JsonData data = JsonMapper.ToObject(_lang);
+        foreach (string key in data.Keys)
+        {
+            if (System.Enum.IsDefined(typeof(LangTable), key))
+            {
+                lang[(LangTable)System.Enum.Parse(typeof(LangTable), key)] = data[key].ToString();
+            }
+        }
     }
 
     public static string GetLang(LangTable i)

@@ -146,11 +146,8 @@ namespace daldarel
 			{
 				// 设置渲染纹理
 
-				// 使用临时的渲染纹理
-				if (renderTexture != null)
-				{
-					RenderTexture.ReleaseTemporary(renderTexture);
-				}
+				// 先移除旧的指令缓冲和渲染纹理
+				ResetSceneResolution();
 
 				// 计算渲染纹理的大小
 				int width = (int)(OldSize.x * scale);

@@ -7,13 +7,13 @@ namespace daldarel.res
 		static Transform recycleBin = null;
 
 		/// <summary>
-		/// An inactive object that lives across scenes, where pooled objects wait.
+		/// An object that lives across scenes, where pooled objects wait; each is deactivated
+		/// before it goes in, so the bin itself stays active for the ones handed out again.
 		/// </summary>
 		public static Transform RecycleBin {
 			get {
 				if (recycleBin == null) {
 					GameObject go = new GameObject ("RecycleBin");
-					go.SetActive (false);
 					Object.DontDestroyOnLoad (go);
 					recycleBin = go.transform;
 				}
