@@ -13,7 +13,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// The engine's part for each test: fresh folders, frames on demand, and every object gone after.
+/// The engine's part for each test: fresh folders, frames on demand, and every object and folder gone after.
 /// </summary>
 public abstract class World : IDisposable
 {
@@ -62,6 +62,7 @@ public abstract class World : IDisposable
         }
         PlayerLoop.Frame(0);
         GameLuaMain.OnLuaNotify = null;
+        Directory.Delete(dir, true);
     }
 }
 
