@@ -23,4 +23,4 @@ for (int i = 0; i < seconds / frame; i++)
     Thread.Sleep(TimeSpan.FromSeconds(frame));
 }
 PlayerLoop.Quit();
-Console.WriteLine("Log written under " + Path.Combine(home, "Log"));
+Console.WriteLine("Log written under " + Path.Combine(Application.persistentDataPath, "Log"));

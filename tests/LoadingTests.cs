@@ -34,7 +34,7 @@ public class ThrowableCoroutineTests : World
         Assert.Equal(new[] { "a" }, steps);
         Frames(1);
         Assert.Equal(new[] { "a", "n1" }, steps);
-        Frames(4);
+        Frames(1);
         Assert.Equal(new[] { "a", "n1", "n2", "b" }, steps);
     }
 

@@ -115,26 +115,27 @@ public class LogTests : World
     public static string Read()
     {
         Log.Flush();
-        return File.ReadAllText(Directory.GetFiles("Log").OrderBy(f => f).Last());
+        return File.ReadAllText(Directory.GetFiles(logFolder).OrderBy(f => f).Last());
     }
 
     readonly string id = Guid.NewGuid().ToString();
 
     [Fact]
-    public void LinesAndTracesLandWithTheirType()
+    public void LinesAndTracesLandWithTheirTypeUnderPersistentData()
     {
         Log.Line("line " + id);
+        Log.Line("args {0}{1} " + id, 7, "x");
         Log.UnityLine("unity " + id);
         Debug.Log("debug " + id);
         Debug.LogWarning("warn " + id);
         Log.LineTrace(1u, LogType.Warning, "msg {0} " + id, 5);
 
         string log = Read();
-        foreach (string line in new[] { "[Log] line ", "[Log] unity ", "[Log] debug ", "[Warning] warn " })
+        foreach (string line in new[] { "[Log] line ", "[Log] args 7x ", "[Log] unity ", "[Log] debug ", "[Warning] warn " })
         {
             Assert.Contains(line + id, log);
         }
-        Assert.Contains("[Warning] msg {0} " + id + "\n   at ", log);
+        Assert.Contains("[Warning] msg 5 " + id + "\n   at ", log);
     }
 
     [Fact]

@@ -21,7 +21,9 @@ public class MeshCombinerTests : World
         go.transform.position = new Vector3(x, 0, z);
         go.AddComponent<MeshFilter>().sharedMesh = new Mesh
         {
-            vertices = new Vector3[verts], triangles = new[] { 0, 1, 2 }, uv = new Vector2[verts], uv2 = new Vector2[verts]
+            vertices = new Vector3[verts], triangles = new[] { 0, 1, 2 }, uv = new Vector2[verts], uv2 = new Vector2[verts],
+            normals = Enumerable.Repeat(Vector3.forward, verts).ToArray(), tangents = Enumerable.Repeat(new Vector4(0, 0, 1, -1), verts).ToArray(),
+            colors32 = Enumerable.Repeat(new Color32(1, 2, 3, 4), verts).ToArray()
         };
         var r = go.AddComponent<MeshRenderer>();
         r.sharedMaterial = mat;
@@ -38,6 +40,7 @@ public class MeshCombinerTests : World
         var mat = new Material();
         var near = new[] { Piece(scene, mat, 1, 2), Piece(scene, mat, 5, 7) };
         var far = new[] { Piece(scene, mat, 301, 0), Piece(scene, mat, 305, 0) };
+        new GameObject("no renderer") { transform = { parent = scene.transform } }.AddComponent<MeshFilter>().sharedMesh = new Mesh();
         var pivot = new GameObject("pivot").transform;
         new GameObject("camera").AddComponent<CameraFollow>().cameraPivot = pivot;
         scene.AddComponent<DymMeshCombiner>().bAutoBindToCharactorControl = true;
@@ -50,6 +53,7 @@ public class MeshCombinerTests : World
         Mesh mesh = combined.GetComponent<MeshFilter>().sharedMesh;
         Assert.Equal(8, mesh.vertexCount);
         Assert.Equal(new HashSet<Vector3> { new Vector3(1, 0, 2), new Vector3(5, 0, 7) }, mesh.vertices.ToHashSet());
+        Assert.Equal((Vector3.forward, new Vector4(0, 0, 1, -1), new Color32(1, 2, 3, 4)), (mesh.normals.Distinct().Single(), mesh.tangents.Distinct().Single(), mesh.colors32.Distinct().Single()));
         Assert.All(near, r => Assert.False(r.enabled));
         Assert.All(far, r => Assert.True(r.enabled));
 
@@ -59,10 +63,36 @@ public class MeshCombinerTests : World
         Assert.All(near, r => Assert.True(r.enabled));
         Assert.All(far, r => Assert.False(r.enabled));
         Assert.Equal("Area (10,0)", Assert.Single(Children(GameObject.Find("Dym Root _Town").transform)).name);
+        UnityEngine.Object.Destroy(scene.GetComponent<DymMeshCombiner>());
+        Frames(1);
+        Assert.Null(GameObject.Find("Dym Root _Town"));
     }
 
     [Fact]
-    public void MeshesOverTheVertexLimitAreSplitAndALoneMeshIsLeft()
+    public void AreasQueuedBeyondTheFirstTenAreAllCombined()
+    {
+        var scene = new GameObject("Wide");
+        var mat = new Material();
+        foreach (int bx in new[] { -1, 0, 1, 9, 10, 11 })
+        {
+            for (int bz = -1; bz <= 1; bz++)
+            {
+                Piece(scene, mat, bx * 30 + 1, bz * 30 + 1);
+                Piece(scene, mat, bx * 30 + 2, bz * 30 + 2);
+            }
+        }
+        var pivot = new GameObject("pivot").transform;
+        scene.AddComponent<DymMeshCombiner>().followPlayer = pivot;
+        Frames(1);
+        pivot.position = new Vector3(300, 0, 0);
+        Frames(20);
+
+        var expected = from bx in new[] { 9, 10, 11 } from bz in new[] { -1, 0, 1 } select $"Area ({bx},{bz})";
+        Assert.Equal(expected.OrderBy(n => n), Children(GameObject.Find("Dym Root _Wide").transform).Select(a => a.name).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void MeshesOverTheVertexLimitAreSplitOversizedOnesGoAloneLoneOnesAreLeft()
     {
         var pivot = new GameObject("pivot").transform;
         var mat = new Material();
@@ -75,6 +105,7 @@ public class MeshCombinerTests : World
                 Piece(scene, mat, i, 0, 30000);
             }
             lone.Add(Piece(scene, mat, -20, 0));
+            Piece(scene, mat, 3, 0, 70000);
             var combiner = scene.AddComponent<DymMeshCombiner>();
             combiner.followPlayer = pivot;
             combiner.mRunningType = type;
@@ -83,8 +114,8 @@ public class MeshCombinerTests : World
 
         int[] Counts(string name) => Children(Assert.Single(Children(GameObject.Find("Dym Root _" + name).transform)))
             .Select(m => m.GetComponent<MeshFilter>().sharedMesh.vertexCount).ToArray();
-        Assert.Equal(new[] { 60000, 30000 }, Counts("NORMAL"));
-        Assert.Equal(new[] { 30000, 30000, 30000 }, Counts("SMALL_MAX_SIZE"));
+        Assert.Equal(new[] { 70000, 60000, 30000 }, Counts("NORMAL"));
+        Assert.Equal(new[] { 70000, 30000, 30000, 30000 }, Counts("SMALL_MAX_SIZE"));
         Assert.All(lone, r => Assert.True(r.enabled));
     }
 

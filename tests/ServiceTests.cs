@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using daldarel;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -149,13 +150,15 @@ public class ServiceTests : World
     }
 
     [Fact]
-    public void FailingLoadIsLoggedAndStillCallsBack()
+    public void FailingJobsAreLoggedLoadsStillCallBackUnloadsEnd()
     {
         Boot();
         IEnumerator done = null;
         ResLoader.Instance.StartAsyncLoad(Broken(), null, r => done = r);
         Until(() => done != null);
         Assert.Contains(logs, l => l.type == LogType.Exception && l.text.Contains("broken"));
+        ResLoader.Instance.StartUnloadRes(Broken());
+        Until(() => !ResLoader.Instance.HasUnLoadTask());
     }
 
     [Fact]
@@ -248,6 +251,21 @@ public class ResolutionTests : World
         ResolutionMgr.SetSceneResolution(1f);
         Assert.Null(main.targetTexture);
         Assert.Empty(ui.GetCommandBuffers(CameraEvent.BeforeForwardOpaque));
+    }
+
+    [Fact]
+    public void UiCameraMadeAfterInitStillGetsTheQuad()
+    {
+        UnityEngine.Object.Destroy(ui.gameObject);
+        Frames(1);
+        typeof(ResolutionMgr).GetField("screenQuad", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        ResolutionMgr.Init();
+        ResolutionMgr.SetSceneResolution(0.5f);
+        Assert.Equal(1f, ResolutionMgr.Scale);
+        Camera later = new GameObject("UICamera").AddComponent<Camera>();
+        ResolutionMgr.SetSceneResolution(0.5f);
+        Assert.Equal(4, Assert.Single(Assert.Single(later.GetCommandBuffers(CameraEvent.BeforeForwardOpaque)).draws).mesh.vertices.Length);
+        ResolutionMgr.SetSceneResolution(1f);
     }
 
     [Fact]

@@ -29,8 +29,7 @@ public class StartTests : World
         Assert.Equal("BOOTSTRAP_UPDATE_FAIL", notices[0][1]);
         Assert.Single(missing.requests);
         Assert.Single(notJson.requests);
-        Log.Flush();
-        string log = File.ReadAllText(Directory.GetFiles("Log").OrderBy(f => f).Last());
+        string log = LogTests.Read();
         Assert.Contains("Failed to get " + missing.url + "a.json", log);
         Assert.Contains("Parse bootstrap string failed", log);
     }

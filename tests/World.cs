@@ -20,6 +20,15 @@ public abstract class World : IDisposable
     protected readonly string dir = Directory.CreateTempSubdirectory("world").FullName;
     protected readonly List<object[]> notices = new List<object[]>();
 
+    /// <summary>The log is opened once, under a folder that outlives each test's own.</summary>
+    public static readonly string logFolder = Path.Combine(AppContext.BaseDirectory, "persistent", "Log");
+
+    static World()
+    {
+        Application.persistentDataPath = Path.GetDirectoryName(logFolder);
+        daldarel.Service.Log.Init();
+    }
+
     protected World()
     {
         Application.persistentDataPath = Path.Combine(dir, "persistent");

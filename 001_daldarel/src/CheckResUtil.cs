@@ -34,6 +34,7 @@ public static class CheckResUtil
                 if (!item.MoveNext())
                 {
                     routineStack.Pop();
+                    continue;
                 }
 
                 current = item.Current;

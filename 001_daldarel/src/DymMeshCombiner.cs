@@ -106,7 +106,7 @@ public class DymMeshCombiner : MonoBehaviour
     public RunningType mRunningType = RunningType.NORMAL;
 
     #region 进入下一帧加载物体   解决初始加载导致的卡顿
-    private const int MAX_LOADING_COUNT = 10;//最大缓存
+    private const int MAX_LOADING_COUNT = 10;//缓存初始大小，满时按此扩容
     DymCombinList[] mLoadingList;
     private int mLoadingCount = 0;
     private int mLoadingInserPosition = 0;
@@ -128,18 +128,29 @@ public class DymMeshCombiner : MonoBehaviour
             ret = mLoadingList[mLoadingCurPosition];
             mLoadingCurPosition++;
             mLoadingCount--;
-            mLoadingCurPosition %= MAX_LOADING_COUNT;
+            mLoadingCurPosition %= mLoadingList.Length;
         }
         return ret;
     }
 
     void InsertLoadingArea(CombinedMeshArea _mesh_area, List<MeshComponentList> _conbinedMeshComponent, int key)
     {
+        if (mLoadingCount == mLoadingList.Length)
+        {
+            //缓存已满时在插入位置扩容，未处理的区域不被覆盖
+            List<DymCombinList> list = new List<DymCombinList>(mLoadingList);
+            for (int i = 0; i < MAX_LOADING_COUNT; i++)
+            {
+                list.Insert(mLoadingInserPosition, new DymCombinList());
+            }
+            mLoadingList = list.ToArray();
+            mLoadingCurPosition += MAX_LOADING_COUNT;
+        }
         mLoadingList[mLoadingInserPosition]._mesh_area = _mesh_area;
         mLoadingList[mLoadingInserPosition]._conbinedMeshComponent = _conbinedMeshComponent;
         mLoadingList[mLoadingInserPosition].key = key;
         mLoadingInserPosition++;
-        mLoadingInserPosition %= MAX_LOADING_COUNT;
+        mLoadingInserPosition %= mLoadingList.Length;
         mLoadingCount++;
     }
     #endregion
@@ -203,7 +214,7 @@ public class DymMeshCombiner : MonoBehaviour
             {
                 MeshFilter _meshFilter = _current_obj.GetComponent<MeshFilter>();
                 MeshRenderer _meshRender = _current_obj.GetComponent<MeshRenderer>();
-                if (null != _meshFilter)
+                if (null != _meshFilter && null != _meshRender)
                 {
                     MeshComponent _com = new MeshComponent();
                     _com._filder = _meshFilter;
@@ -332,7 +343,7 @@ public class DymMeshCombiner : MonoBehaviour
                         for (int i = 0; i < _temp_count; i++)
                         {
                             tempcount += _meshs[temp_index + i]._filder.sharedMesh.vertexCount;
-                            if (tempcount > _limit)
+                            if (tempcount > _limit && limitcount > 0)
                             {
                                 break;
                             }
@@ -366,6 +377,9 @@ public class DymMeshCombiner : MonoBehaviour
                             t.vertices = m_mesh.vertices;
                             t.triangles = m_mesh.triangles;
                             t.uv = m_mesh.uv;
+                            t.normals = m_mesh.normals;
+                            t.tangents = m_mesh.tangents;
+                            t.colors32 = m_mesh.colors32;
                             int uv2counts = m_mesh.uv2.Length;
                             Vector2[] t_uv2 = new Vector2[uv2counts];
                            float x_scale_offset= _meshs[temp_index]._render.lightmapScaleOffset.x;
@@ -537,6 +551,12 @@ public class DymMeshCombiner : MonoBehaviour
                 }
             }
         }
+        //协程已停止，待释放的区域在这里删除网格，分区节点随根节点删除
+        foreach (CombinedMeshArea _area in mMeshs.Values)
+        {
+            _area.ClearMesh();
+        }
+        GameObject.Destroy(_root);
         mTempMeshPool.Clear();
     }
 }

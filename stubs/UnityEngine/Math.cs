@@ -99,6 +99,8 @@ namespace UnityEngine
 
         public Vector3 MultiplyPoint(Vector3 p) => Vector3.From(N.Vector3.Transform(p.Num, m));
 
+        public Vector3 MultiplyVector(Vector3 v) => Vector3.From(N.Vector3.TransformNormal(v.Num, m));
+
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m = b.m * a.m };
     }
 

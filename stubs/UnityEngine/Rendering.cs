@@ -16,6 +16,8 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector2[] uv2 { get; set; } = new Vector2[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Color32[] colors32 { get; set; } = new Color32[0];
         public int vertexCount => _vertices.Length;
 
@@ -24,6 +26,8 @@ namespace UnityEngine
             _vertices = new Vector3[0];
             triangles = new int[0];
             uv = uv2 = new Vector2[0];
+            normals = new Vector3[0];
+            tangents = new Vector4[0];
             colors32 = new Color32[0];
         }
 
@@ -34,6 +38,9 @@ namespace UnityEngine
             var tris = new List<int>();
             var uvs = new List<Vector2>();
             var uvs2 = new List<Vector2>();
+            var norms = new List<Vector3>();
+            var tans = new List<Vector4>();
+            var cols = new List<Color32>();
             foreach (CombineInstance ci in combine)
             {
                 Mesh m = ci.mesh;
@@ -41,12 +48,22 @@ namespace UnityEngine
                 verts.AddRange(m._vertices.Select(v => ci.transform.MultiplyPoint(v)));
                 uvs.AddRange(m.uv.Length == m.vertexCount ? m.uv : new Vector2[m.vertexCount]);
                 uvs2.AddRange(m.uv2.Length == m.vertexCount ? m.uv2 : new Vector2[m.vertexCount]);
+                norms.AddRange(m.normals.Length == m.vertexCount ? m.normals.Select(ci.transform.MultiplyVector) : new Vector3[m.vertexCount]);
+                tans.AddRange(m.tangents.Length == m.vertexCount ? m.tangents.Select(t =>
+                {
+                    Vector3 d = ci.transform.MultiplyVector(new Vector3(t.x, t.y, t.z));
+                    return new Vector4(d.x, d.y, d.z, t.w);
+                }) : new Vector4[m.vertexCount]);
+                cols.AddRange(m.colors32.Length == m.vertexCount ? m.colors32 : new Color32[m.vertexCount]);
             }
             Clear();
             _vertices = verts.ToArray();
             triangles = tris.ToArray();
             uv = uvs.ToArray();
             uv2 = uvs2.ToArray();
+            normals = norms.ToArray();
+            tangents = tans.ToArray();
+            colors32 = cols.ToArray();
         }
     }
 

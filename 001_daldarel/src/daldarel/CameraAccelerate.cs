@@ -41,6 +41,7 @@ namespace daldarel
 					if (deltaValue > shakeThreshold) {
 						if (Time.time - lastShake > shakeInterval) {
 							shakeEvent();
+							lastShake = Time.time;
 						}
 						if (lastShake == 0f) {
 							lastShake = Time.time;

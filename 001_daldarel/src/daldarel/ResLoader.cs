@@ -72,6 +72,7 @@ namespace daldarel
 		}
 
 		public void StartUnloadRes(IEnumerator r,string desc = null){
+			r = CheckResUtil.Throwable (r,ExceptionHandler);
 			unloadTask.Enqueue (r);
 			if (desc != null) {
 				jobDesc [r] = desc;

@@ -74,7 +74,7 @@ namespace daldarel
 
 		static void CreateScreenQuad()
 		{
-			if (screenQuad == null)
+			if (screenQuad == null && uiCam != null)
 			{
 				screenQuad = new Mesh();
 
@@ -125,6 +125,11 @@ namespace daldarel
 			if (sceneScale == scale)
 				return;
 
+			// UI摄像机在初始化之后才创建时，在这里取得并生成四边形
+			if (uiCam == null) {
+				uiCam = ResMgr.GetUICam ();
+				CreateScreenQuad ();
+			}
 			// 设置渲染纹理的缩放比例
 			if (mainCam == null || uiCam == null || material == null )
 			{

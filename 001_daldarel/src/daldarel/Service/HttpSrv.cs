@@ -152,7 +152,7 @@ namespace daldarel.Service
                     notDoneCnt = 0;
                     events.Add(new HttpEvent(session, HttpEventType.Progress, www.bytesDownloaded, null));
                 }
-                yield return www;
+                yield return null;
             }
 
             // A null or empty error string counts as success.
@@ -183,7 +183,7 @@ namespace daldarel.Service
                     notDoneCnt = 0;
                     events.Add(new HttpEvent(session, HttpEventType.Progress, www.bytesDownloaded, null));
                 }
-                yield return www;
+                yield return null;
             }
 
 
@@ -228,7 +228,7 @@ namespace daldarel.Service
                     notDoneCnt = 0;
                     events.Add(new HttpEvent(session, HttpEventType.Progress, www.bytesDownloaded, null));
                 }
-                yield return www;
+                yield return null;
             }
 
             if (!string.IsNullOrEmpty(www.error))
@@ -263,7 +263,7 @@ namespace daldarel.Service
                     notDoneCnt = 0;
                     events.Add(new HttpEvent(session, HttpEventType.Progress, www.bytesDownloaded, null));
                 }
-                yield return www;
+                yield return null;
             }
 
             if (!string.IsNullOrEmpty(www.error))

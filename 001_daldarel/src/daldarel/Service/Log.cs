@@ -110,14 +110,14 @@ namespace daldarel.Service
 
         private static void CreateLogFile()
         {
-            if (!Directory.Exists("Log"))
+            if (!Directory.Exists(HomePath + "/Log"))
             {
-                Directory.CreateDirectory("Log");
+                Directory.CreateDirectory(HomePath + "/Log");
             }
 
-            // The "Log" folder is relative to the working directory, not persistentDataPath.
+            // The "Log" folder is under persistentDataPath, which a player can always write to.
             // Hyphens replace colons in the time because ':' is not allowed in Windows file names.
-            string logfile = "Log/Log " + System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt";
+            string logfile = HomePath + "/Log/Log " + System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt";
 
             asyncLog = new AsyncLog(logfile);
             // Hooked before the next Debug.Log, so that message is captured too.
@@ -231,7 +231,7 @@ namespace daldarel.Service
         }
         public static void Line(LogType type, string format, params object[] objects)
         {
-            string line = format;
+            string line = objects.Length > 0 ? string.Format(format, objects) : format;
             Producer(type, line);
         }
 
@@ -266,7 +266,7 @@ namespace daldarel.Service
             // The extra 1 skips this method's frame. Passing true captures file and line info when
             // symbols are available.
             var tr = new StackTrace((int)skip + 1, true);
-            string line = format;
+            string line = objects.Length > 0 ? string.Format(format, objects) : format;
             Producer(type, line, tr);
         }
 

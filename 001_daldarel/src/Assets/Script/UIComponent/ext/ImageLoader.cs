@@ -77,8 +77,9 @@ namespace Assets.Script.UIComponent.ext
             else
             {
                 Texture2D tex = w.texture;
-                string type = w.responseHeaders["CONTENT-TYPE"];
-                type = type.ToLower();
+                string type;
+                w.responseHeaders.TryGetValue("CONTENT-TYPE", out type);
+                type = (type ?? "").ToLower();
 
                 // Only image content types are cached and applied; any other type ends as a failed
                 // download does.
