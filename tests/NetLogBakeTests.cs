@@ -217,6 +217,8 @@ public class BakedDataTests : World
         Assert.Equal(t, Colors());
         Assert.Equal((1, 2, new Vector4(0.5f, 0.5f, 1, 0)), (b.LmidxBase, r.lightmapIndex, r.lightmapScaleOffset));
         Assert.Equal(0.25f, RenderSettings.ambientProbe[2, 8]);
+        b.UpdateBakingState();
+        Assert.Equal(t, Colors());
         Destroy(b);
         Assert.Equal(new[] { t[0], null, null }, Colors());
         Assert.Equal(-1, b.LmidxBase);

@@ -28,6 +28,7 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         public static string version { get; set; } = "1.0";
+        public static bool isPlaying => true;
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
 
         /// <summary>Folders on this machine, made on first use; the host may point them elsewhere.</summary>

@@ -79,8 +79,8 @@ namespace GPUBaking
         [SerializeField] private SphericalHarmonicsL2[] _bakedProbes;
 
         /// <summary>
-        /// Texture references are cleared by UpdateLightmaps once handed to LightmapSettings, so
-        /// this array holds textures only until the first load.
+        /// In play mode, texture references are cleared by UpdateLightmaps once handed to
+        /// LightmapSettings, and put back by UnloadLMs.
         /// </summary>
         [SerializeField] public Lightmap[] _lightmapData;
         [SerializeField] public List<Mesh> ReAtlasingMesh = new List<Mesh>();
@@ -110,9 +110,9 @@ namespace GPUBaking
             bool[] _lightmapActive = new bool[_lightmaps.Length];
             for (int i = 0; i < _MeshRenderers.Length; i++)
             {
-                // Skips the 65534/65535 "no lightmap" markers and negatives so they are never used
-                // as array indices.
-                if (_MeshRenderers[i].lightmapIndex < 65534 && _MeshRenderers[i].lightmapIndex >= 0)
+                // Skips the 65534/65535 "no lightmap" markers, negatives and slots past the global
+                // array so they are never used as array indices.
+                if (_MeshRenderers[i].lightmapIndex < 65534 && _MeshRenderers[i].lightmapIndex >= 0 && _MeshRenderers[i].lightmapIndex < _lightmapActive.Length)
                 {
                     _lightmapActive[_MeshRenderers[i].lightmapIndex] = true;
                 }
@@ -156,15 +156,15 @@ namespace GPUBaking
                 {
                     for (int k = 0; k < _lods[0].renderers.Length; k++)
                     {
-                        if (_lods[i].renderers[j] == null || _lods[0].renderers[k] == null)
+                        if (_lods[i].renderers[j] == null || _lods[0].renderers[k] == null || _lods[i].renderers[j].name.Length < 4 || _lods[0].renderers[k].name.Length < 4)
                         {
                             continue;
                         }
                         string _targetname = _lods[0].renderers[k].name;
                         string _name = _lods[i].renderers[j].name;
                         // Names are compared without their last four characters, so "Rock_LOD1"
-                        // and "Rock_LOD0" match; any name shorter than four characters throws
-                        // here.
+                        // and "Rock_LOD0" match; names shorter than four characters are skipped
+                        // above.
                         _targetname = _targetname.Substring(0, _targetname.Length - 4);
                         _name = _name.Substring(0, _name.Length - 4);
 
@@ -308,6 +308,9 @@ namespace GPUBaking
 
             for (int i = 0; i < _lightmapData.Length; i++)
             {
+                // The textures go back to _lightmapData, so a later load finds them again.
+                _lightmapData[i].lightmap = lightmaps[_lmidxBase + i].lightmapColor;
+                _lightmapData[i].shadowmask = lightmaps[_lmidxBase + i].shadowMask;
                 // Global slot 0 gets default_lm instead of null so it keeps a texture.
                 if (_lmidxBase + i != 0)//为了编辑时的便利,lm【0】时不释放
                 {
@@ -576,10 +579,14 @@ namespace GPUBaking
                 newLightmaps[lmIdx + baseOffset] = new LightmapData();
                 newLightmaps[lmIdx + baseOffset].lightmapColor = lightmap;
                 newLightmaps[lmIdx + baseOffset].shadowMask = shadowMask;
-                // Clears the serialized references so the textures are held only by
-                // LightmapSettings and UnloadLMs can release them.
-                _lightmapData[lmIdx].lightmap = null;
-                _lightmapData[lmIdx].shadowmask = null;
+                // In play mode the references are cleared so the textures are held only by
+                // LightmapSettings and UnloadLMs can release them; UnloadLMs puts them back. In edit
+                // mode they stay, so a saved scene keeps its lightmaps.
+                if (Application.isPlaying)
+                {
+                    _lightmapData[lmIdx].lightmap = null;
+                    _lightmapData[lmIdx].shadowmask = null;
+                }
             }
 
             LightmapSettings.lightmaps = newLightmaps;
