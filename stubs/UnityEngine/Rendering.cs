@@ -46,15 +46,15 @@ namespace UnityEngine
                 Mesh m = ci.mesh;
                 tris.AddRange(m.triangles.Select(t => t + verts.Count));
                 verts.AddRange(m._vertices.Select(v => ci.transform.MultiplyPoint(v)));
-                uvs.AddRange(m.uv.Length == m.vertexCount ? m.uv : new Vector2[m.vertexCount]);
-                uvs2.AddRange(m.uv2.Length == m.vertexCount ? m.uv2 : new Vector2[m.vertexCount]);
-                norms.AddRange(m.normals.Length == m.vertexCount ? m.normals.Select(ci.transform.MultiplyVector) : new Vector3[m.vertexCount]);
-                tans.AddRange(m.tangents.Length == m.vertexCount ? m.tangents.Select(t =>
+                uvs.AddRange(PerVertex(m, m.uv));
+                uvs2.AddRange(PerVertex(m, m.uv2));
+                norms.AddRange(PerVertex(m, m.normals).Select(ci.transform.MultiplyVector));
+                tans.AddRange(PerVertex(m, m.tangents).Select(t =>
                 {
                     Vector3 d = ci.transform.MultiplyVector(new Vector3(t.x, t.y, t.z));
                     return new Vector4(d.x, d.y, d.z, t.w);
-                }) : new Vector4[m.vertexCount]);
-                cols.AddRange(m.colors32.Length == m.vertexCount ? m.colors32 : new Color32[m.vertexCount]);
+                }));
+                cols.AddRange(PerVertex(m, m.colors32));
             }
             Clear();
             _vertices = verts.ToArray();
@@ -65,6 +65,9 @@ namespace UnityEngine
             tangents = tans.ToArray();
             colors32 = cols.ToArray();
         }
+
+        /// <summary>The channel as given, or zeros where the mesh has none for its vertices.</summary>
+        static T[] PerVertex<T>(Mesh m, T[] channel) => channel.Length == m.vertexCount ? channel : new T[m.vertexCount];
     }
 
     public struct CombineInstance

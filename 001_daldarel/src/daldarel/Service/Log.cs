@@ -110,14 +110,15 @@ namespace daldarel.Service
 
         private static void CreateLogFile()
         {
-            if (!Directory.Exists(HomePath + "/Log"))
+            string logDir = HomePath + "/Log";
+            if (!Directory.Exists(logDir))
             {
-                Directory.CreateDirectory(HomePath + "/Log");
+                Directory.CreateDirectory(logDir);
             }
 
             // The "Log" folder is under persistentDataPath, which a player can always write to.
             // Hyphens replace colons in the time because ':' is not allowed in Windows file names.
-            string logfile = HomePath + "/Log/Log " + System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt";
+            string logfile = logDir + "/Log " + System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt";
 
             asyncLog = new AsyncLog(logfile);
             // Hooked before the next Debug.Log, so that message is captured too.
