@@ -48,7 +48,7 @@ namespace Assets.Script.UIComponent.ext
                 }
                 else
                 {
-                    if (System.IO.File.Exists(GetImgCacheDir(imgUrl, cacheFolder)))
+                    if (System.IO.File.Exists(GetImgCacheFile(imgUrl, cacheFolder)))
                     {
                         DaldarelGlobal.stageMgr.StartCoroutine(LoadLocalCacheImage(imgUrl, cacheFolder));
                     }
@@ -92,13 +92,13 @@ namespace Assets.Script.UIComponent.ext
                     // Everything is stored re-encoded as PNG, whatever the source format.
                     byte[] bytes = tex.EncodeToPNG();
 
-                    string path = GetImgCachePath(imgUrl, cacheFolder);
+                    string path = GetImgCacheFolder(imgUrl, cacheFolder);
 
                     if (!System.IO.Directory.Exists(path))
                     {
                         System.IO.Directory.CreateDirectory(path);
                     }
-                    System.IO.File.WriteAllBytes(GetImgCacheDir(imgUrl, cacheFolder), bytes);
+                    System.IO.File.WriteAllBytes(GetImgCacheFile(imgUrl, cacheFolder), bytes);
 
                     List<Image> ImageList = LoadingListMap[imgUrl];
                     for (int i = 0; i < ImageList.Count; i++)
@@ -152,7 +152,7 @@ namespace Assets.Script.UIComponent.ext
 
         static IEnumerator LoadLocalCacheImage(string imgUrl, string cacheFolder)
         {
-            string httpStr = "file:///" + GetImgCacheDir(imgUrl, cacheFolder);
+            string httpStr = "file:///" + GetImgCacheFile(imgUrl, cacheFolder);
             WWW w = new WWW(httpStr);
             yield return w;
 
@@ -173,12 +173,11 @@ namespace Assets.Script.UIComponent.ext
         }
 
         /// <summary>
-        /// Returns the cache file path, not a directory. Example: hash "9e10...4c2d" gives folder
-        /// "4c/2d" and file name "9e10...4c2d".
+        /// Example: hash "9e10...4c2d" gives folder "4c/2d" and file name "9e10...4c2d".
         /// </summary>
-        static string GetImgCacheDir(string imgUrl, string cacheFolder)
+        static string GetImgCacheFile(string imgUrl, string cacheFolder)
         {
-            return GetImgCachePath(imgUrl, cacheFolder) + GetImgHash(imgUrl);
+            return GetImgCacheFolder(imgUrl, cacheFolder) + GetImgHash(imgUrl);
         }
 
         /// <summary>
@@ -191,9 +190,9 @@ namespace Assets.Script.UIComponent.ext
         }
 
         /// <summary>
-        /// Returns the folder that contains the file GetImgCacheDir names.
+        /// Returns the folder that contains the file GetImgCacheFile names.
         /// </summary>
-        static string GetImgCachePath(string imgUrl, string cacheFolder)
+        static string GetImgCacheFolder(string imgUrl, string cacheFolder)
         {
             string hashStr = GetImgHash(imgUrl);
             string hashStr1 = hashStr.Substring(hashStr.Length - 4, 2);
