@@ -98,20 +98,20 @@ namespace GPUBaking
 
         private float FromUnityIntensity(float value)
         {
-            float lumen_to_mw = Mathf.PI;
+            float mw_to_lumen = Mathf.PI;
             LightType light_type = GetLightType();
 
             switch (light_type)
             {
                 case LightType.Directional:
                     {
-                        value *= lumen_to_mw;
+                        value *= mw_to_lumen;
                         break;
                     }
                 case LightType.Point:
                     {
                         value = WattToLumen(value * (4.0f * Mathf.PI));
-                        value *= lumen_to_mw;
+                        value *= mw_to_lumen;
                         break;
                     }
                 case LightType.Spot:
@@ -122,7 +122,7 @@ namespace GPUBaking
 
                         value = WattToLumen(value * 2.0f * Mathf.PI * (1.0f - cos_outer));
 
-                        value *= lumen_to_mw;
+                        value *= mw_to_lumen;
                         break;
                     }
                 case LightType.Rectangle:
