@@ -17,15 +17,14 @@ public static class CheckResRoutine
         foreach (var url in urls)
         {
             Bootstrap boot = null;
-            string
-                requestUrl = CheckResUtil.AppendRandomUrlSuffix(url);
-            Log.UnityLine.Invoke(string.Format("Request bootstrap : {0}", requestUrl));
+            string requestUrl = CheckResUtil.AppendRandomUrlSuffix(url);
+            Log.UnityLine(string.Format("Request bootstrap : {0}", requestUrl));
 
             WWW www = new WWW( requestUrl);
             yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
-                Log.UnityLine.Invoke(string.Format("Failed to get {0}:{1}", requestUrl, www.error));
+                Log.UnityLine(string.Format("Failed to get {0}:{1}", requestUrl, www.error));
             }
             else
             {
@@ -35,7 +34,7 @@ public static class CheckResRoutine
                 }
                 catch (Exception e)
                 {
-                    Log.UnityLine.Invoke(string.Format("Parse bootstrap string failed: {0} | {1}", e.ToString(), www.text));
+                    Log.UnityLine(string.Format("Parse bootstrap string failed: {0} | {1}", e.ToString(), www.text));
                 }
             }
 
@@ -45,10 +44,6 @@ public static class CheckResRoutine
                 DaldarelGlobal.SetBootCfg(boot);
                 optSuc = true;
                 break;
-            }
-            else
-            {
-                boot= null;
             }
         }
         if (optSuc)
