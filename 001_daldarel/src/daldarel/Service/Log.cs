@@ -182,8 +182,7 @@ namespace daldarel.Service
         {
             if (asyncLog != null)
             {
-                var Log = new AsyncLog.Info(type, System.DateTime.Now, lines);
-                asyncLog.push(Log);
+                asyncLog.push(new AsyncLog.Info(type, System.DateTime.Now, lines));
             }
         }
 
