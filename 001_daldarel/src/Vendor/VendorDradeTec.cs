@@ -197,8 +197,7 @@ namespace Vendor {
 
     public int getBattery()
       {
-          int level = PlatformUtil.SysUtil.Instance.getBattery();
-          return level;
+          return PlatformUtil.SysUtil.Instance.getBattery();
       }
 
     public void doInvestigation() {
