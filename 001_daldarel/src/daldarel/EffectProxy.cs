@@ -47,7 +47,7 @@ namespace daldarel
 			EffectProxy ep = go.GetComponent<EffectProxy> ();
 			ep.manualDestroy = md;
 			ep.lastTime = lifeTime;
-			ep.cc = null;
+			ep.fxCtrl = null;
 			ep.isFree = false;
 			// Pre-increment, so the first id handed out is 2; Unload sets uuid to -1, letting a
 			// holder of an old id see that this proxy was recycled.
@@ -71,7 +71,7 @@ namespace daldarel
 
 		private bool manualDestroy = false;
 
-		private A2EffectControl cc = null;
+		private A2EffectControl fxCtrl = null;
 
 		private bool isFree = false;
 
@@ -94,14 +94,13 @@ namespace daldarel
 				gameObject.SetActive (false);
 				pool.Add (gameObject);
 				lastTime = -1.0f;
-				uuid = -1;
 				Transform ct = this.transform;
 				ct.localScale = Vector3.one;
 				ct.localRotation = Quaternion.identity;
 				ct.localPosition = Vector3.zero;
 				ct.name = "PooledEffectProxy";
-				ct.transform.parent = ResMgr.RecycleBin;
-				cc = null;
+				ct.parent = ResMgr.RecycleBin;
+				fxCtrl = null;
 
 			}else{
 				GameObject.Destroy(this.gameObject);
@@ -119,12 +118,12 @@ namespace daldarel
 				EventCenter.RemoveParticleEnd (gameObject);
 			}
 
-			if (cc != null) {
+			if (fxCtrl != null) {
 				// The effect is detached before the end event so it no longer follows the proxy's
 				// parent once the proxy is recycled.
-				cc.gameObject.transform.parent = null;
-				EventCenter.AddParticleEnd (cc.gameObject);
-				cc = null;
+				fxCtrl.gameObject.transform.parent = null;
+				EventCenter.AddParticleEnd (fxCtrl.gameObject);
+				fxCtrl = null;
 			}
 			Unload ();
 		}
@@ -173,7 +172,7 @@ namespace daldarel
 			fx.SetActive (true);
 			a2ec.Reset ();
 			a2ec.daye = this;
-			cc = a2ec;
+			fxCtrl = a2ec;
 		}
 	}
 }
